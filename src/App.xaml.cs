@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace EvviNo {
+    public partial class App : Application {
+    }
+}
