@@ -218,12 +218,12 @@ namespace EvviNo {
                 }
                 else return;
 
-                // Version reply layout: opcode 0 at 0, fw_maj at 6, fw_min at 8, serial_no at 10,
-                // CRC at 12, so at least 14 bytes are required.
+                // Version reply layout: opcode 0 at 0, fw_maj at 6, fw_min at 8, a two-byte
+                // serial_no at 10, CRC at 12, so at least 14 bytes are required.
                 if (resp_opcode == 0 && buffer.Length >= 14) {
                     _device.fw_maj = BitConverter.ToUInt16(buffer, 6);
                     _device.fw_min = BitConverter.ToUInt16(buffer, 8);
-                    _device.serial_no = BitConverter.ToUInt32(buffer, 10);
+                    _device.serial_no = BitConverter.ToUInt16(buffer, 10);
                     MainWindow.UpdateDevice(_device);
                 }
 
