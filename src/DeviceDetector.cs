@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace EvviNo {
@@ -37,7 +38,8 @@ namespace EvviNo {
             insertWatcher = new ManagementEventWatcher(insertQuery);
             removeWatcher = new ManagementEventWatcher(removeQuery);
             // EventArrived is raised on a WMI thread, so the handlers and subscribers run off the
-            // UI thread.
+            // UI thread. The two watchers' threads share connectedDevices, so the handlers and
+            // DetectAlreadyConnectedDevices run one at a time.
             insertWatcher.EventArrived += (sender, args) => OnDeviceInserted();
             removeWatcher.EventArrived += (sender, args) => OnDeviceRemoved();
 
@@ -50,6 +52,7 @@ namespace EvviNo {
             removeWatcher.Stop();
         }
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void DetectAlreadyConnectedDevices() {
             string[] currentDevices = GetConnectedDevices();
 
@@ -66,6 +69,7 @@ namespace EvviNo {
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnDeviceInserted() {
             // While a device is active, further insertions are ignored entirely and are not added
             // to connectedDevices.
@@ -84,6 +88,7 @@ namespace EvviNo {
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnDeviceRemoved() {
             var disconnectedDevices = new List<string>();
 
