@@ -198,10 +198,12 @@ namespace EvviNo {
         private static void _dataReceived(object sender, SerialDataReceivedEventArgs e) {
             // A reply may arrive split across events; partial frames fail the CRC check and are
             // dropped rather than buffered.
-            Byte[] buffer = new Byte[_sp.BytesToRead];
+            // The port that raised the event, which ClosePort may meanwhile drop from _sp.
+            SerialPort port = (SerialPort)sender;
+            Byte[] buffer = new Byte[port.BytesToRead];
 
-            if (_sp.BytesToRead > 0) {
-                _sp.Read(buffer, 0, buffer.Length);
+            if (port.BytesToRead > 0) {
+                port.Read(buffer, 0, buffer.Length);
                 String hexString = BitConverter.ToString(buffer).Replace("-", " ");
 
                 UInt16 resp_opcode = buffer.Length >= 2 ? BitConverter.ToUInt16(buffer, 0) : (UInt16)0;
