@@ -27,12 +27,11 @@ namespace EvviNo {
         [Fact]
         public void VersionReplySetsFirmwareAndSerial () {
             // A pseudo-terminal plays the device's virtual COM port. It takes no DTR, so the port is
-            // opened here and handed to SP's receive handler as OpenPort would.
+            // opened here rather than by OpenPort, and handed to SP's receive handler as its sender.
             Assert.Equal(0, openpty(out int master, out int slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero));
             var device = new FileStream(new SafeFileHandle((IntPtr)master, true), FileAccess.ReadWrite, 1);
             var port = new SerialPort(new FileInfo("/proc/self/fd/" + slave).LinkTarget, 115200);
             port.Open();
-            typeof(SP).GetField("_sp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, port);
 
             // Opcode 0, fw 2.5, serial 0x1234, then the CRC16 of the first 12 bytes.
             byte[] reply = { 0, 0, 0, 0, 0, 0, 2, 0, 5, 0, 0x34, 0x12, 0, 0 };
