@@ -37,7 +37,7 @@ namespace EvviNo {
             // Replaces the timer made in the static constructor; calling Start again adds another
             // detector and timer alongside the earlier ones.
             _timer = new System.Timers.Timer(500);
-            _timer.Elapsed += _timerElapsed; ;
+            _timer.Elapsed += _timerElapsed;
             _timer.Start();
             deviceDetector = new DeviceDetector("1915", "1978", "1979");
             deviceDetector.DeviceInserted += OnDeviceInserted;
