@@ -204,7 +204,6 @@ namespace EvviNo {
 
             if (port.BytesToRead > 0) {
                 port.Read(buffer, 0, buffer.Length);
-                String hexString = BitConverter.ToString(buffer).Replace("-", " ");
 
                 UInt16 resp_opcode = buffer.Length >= 2 ? BitConverter.ToUInt16(buffer, 0) : (UInt16)0;
 
