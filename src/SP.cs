@@ -147,8 +147,7 @@ namespace EvviNo {
             const string pid = "521F";
 
             DeviceDetector deviceDetector = new DeviceDetector(vid, pid);
-            string comPort = deviceDetector.GetComPortForVidPid(vid, pid);
-            return comPort;
+            return deviceDetector.GetComPortForVidPid(vid, pid);
         }
 
         // Function of serial port
